@@ -13,6 +13,16 @@ using System.Globalization;
 
 namespace CopyTradeMonitor
 {
+    public static class SlaveState
+    {
+        /// <summary>
+        /// The value type of SlaveView.ClosedByMaster. No member of it is read yet.
+        /// </summary>
+        public class SlaveCloseNote
+        {
+        }
+    }
+
     /// <summary>
     /// 当日のスレーブ動作の件数(コピー/決済/見送り/エラー)を、スレーブが数える累計値の差分で積み上げる。
     /// </summary>
@@ -157,7 +167,7 @@ namespace CopyTradeMonitor
         /// Uses the invariant culture, so "1.5" reads the same on any system locale. Text that
         /// fails to parse gives 0.
         /// </summary>
-        static double D(string s)
+        internal static double D(string s)
         {
             double v;
             return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0;
@@ -173,7 +183,7 @@ namespace CopyTradeMonitor
         /// <summary>
         /// Missing fields come back as an empty string, so a short record never throws.
         /// </summary>
-        static string At(string[] a, int i) { return i < a.Length ? a[i] : ""; }
+        internal static string At(string[] a, int i) { return i < a.Length ? a[i] : ""; }
 
         public static SlaveInfo Parse(string text)
         {
