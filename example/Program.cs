@@ -21,8 +21,9 @@ class Program
             }
             SlaveView v = new SlaveView { Name = ShmDiscovery.SlavePrefix + si.Login + "_" + si.Magic, State = "ok", Info = si };
             Console.WriteLine(v.Label + " | " + v.StateJp + " | " + v.Level);
-            day.Feed(si.CntOpen, si.CntClose, si.CntSkip, si.CntError, DateTime.Now);
-            Console.WriteLine("  " + day.Text(DateTime.Now));
+            DateTime now = DateTime.Now;
+            day.Feed(si.CntOpen, si.CntClose, si.CntSkip, si.CntError, now);
+            Console.WriteLine("  " + day.Text(now));
         }
     }
 }
