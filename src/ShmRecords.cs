@@ -1,5 +1,5 @@
 /*
- * The row records a follower's status block lists (POSL positions, CLSL closes), the reader of a close
+ * The rows of a follower's status block lists (POSL positions, CLSL closes), the reader of a close
  * record's money fields, and the shared-memory mapping name prefix of a follower.
  */
 namespace CopyTradeMonitor
